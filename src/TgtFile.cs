@@ -152,6 +152,12 @@ namespace WizTmpUp
             }
 
             p.WaitForInputIdle();
+            // MonoのWaitForInputIdleは待たずに戻るため、起動直後のプロセス名が起動元(mono)のままのことがある
+            // プロセス名確認まで起動完了を待つ
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                System.Threading.Thread.Sleep(500);
+            }
 
             Syslib.DbgOut("プロセスチェック");
             try

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Xml;
@@ -17,15 +16,6 @@ namespace WizTmpUp.Tests
     /// </summary>
     public class JobTests
     {
-        static bool Wait(Func<bool> cond)
-        {
-            for (int i = 0; i < 150 && !cond(); i++)
-            {
-                Thread.Sleep(100);
-            }
-            return cond();
-        }
-
         // 起動: KMLをビューアで開き、保存でKMLB・WKML・編集不可KML、ChkProc削除で終了・ワーク削除
         [Fact]
         public void StartOpensKmlConvertsItOnceSavedAndClosesOnChkProc()
@@ -45,12 +35,12 @@ namespace WizTmpUp.Tests
             win.FormClosed += (s, e) => { title = win.Text; msg = win.Controls[0].Text; };
             Task.Run(() =>
             {
-                opened = Wait(() => Process.GetProcessesByName("cmvweb").Length > 0);
+                opened = Kml.Wait(() => win.Controls[0].Text.Contains("文書監視開始")) && Process.GetProcessesByName("cmvweb").Length > 0;
                 Kml.Write(dir + "a.kml", Kml.Blk(0x0801, 0, Kml.Str("氏名\x01山田\x01\0")), Kml.Blk(0x1001, 0, Kml.Str("abc")));
                 File.SetLastWriteTime(dir + "a.kml", DateTime.Now.AddMinutes(1));
-                converted = Wait(() => File.Exists(dir + "a.kmlb") && File.Exists(dir + "a.wkml") && win.Controls[0].Text.Contains("真正証明"));
+                converted = Kml.Wait(() => File.Exists(dir + "a.kmlb") && File.Exists(dir + "a.wkml") && win.Controls[0].Text.Contains("真正証明"));
                 File.Delete(dir + "ChkProc");
-                if (!Wait(() => win.IsDisposed))
+                if (!Kml.Wait(() => win.IsDisposed))
                 {
                     win.BeginInvoke((Action)win.Close);
                 }

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 
 namespace WizTmpUp.Tests
 {
@@ -47,6 +48,16 @@ namespace WizTmpUp.Tests
             }
             Syslib.InitProc(handle);
             return Syslib.GetWorkProcDir();
+        }
+
+        // 条件成立まで待つ (最大15秒)
+        public static bool Wait(Func<bool> cond)
+        {
+            for (int i = 0; i < 150 && !cond(); i++)
+            {
+                Thread.Sleep(100);
+            }
+            return cond();
         }
 
         // KMLビューア代替の終了

@@ -48,7 +48,8 @@ namespace WizTmpUp.Tests
 
             File.SetLastWriteTime(dir + "s.kml", DateTime.Now.AddMinutes(-10));
             Kml.KillViewers();
-            Assert.Equal(-1, tf.GetFileStat());
+            // Mono は子プロセスの終了を非同期に受け取る (本体は1秒毎に確認)
+            Assert.True(Kml.Wait(() => tf.GetFileStat() == -1));
             tf.ClearWork();
             Assert.Empty(Directory.GetFiles(dir));
         }
