@@ -35,14 +35,21 @@ namespace WizTmpUp.Tests
             win.FormClosed += (s, e) => { title = win.Text; msg = win.Controls[0].Text; };
             Task.Run(() =>
             {
-                opened = Kml.Wait(() => win.Controls[0].Text.Contains("文書監視開始")) && Process.GetProcessesByName("cmvweb").Length > 0;
-                Kml.Write(dir + "a.kml", Kml.Blk(0x0801, 0, Kml.Str("氏名\x01山田\x01\0")), Kml.Blk(0x1001, 0, Kml.Str("abc")));
-                File.SetLastWriteTime(dir + "a.kml", DateTime.Now.AddMinutes(1));
-                converted = Kml.Wait(() => File.Exists(dir + "a.kmlb") && File.Exists(dir + "a.wkml") && win.Controls[0].Text.Contains("真正証明"));
-                File.Delete(dir + "ChkProc");
-                if (!Kml.Wait(() => win.IsDisposed))
+                try
                 {
-                    win.BeginInvoke((Action)win.Close);
+                    opened = Kml.Wait(() => win.Controls[0].Text.Contains("文書監視開始")) && Process.GetProcessesByName("cmvweb").Length > 0;
+                    Kml.Write(dir + "a.kml", Kml.Blk(0x0801, 0, Kml.Str("氏名\x01山田\x01\0")), Kml.Blk(0x1001, 0, Kml.Str("abc")));
+                    File.SetLastWriteTime(dir + "a.kml", DateTime.Now.AddMinutes(1));
+                    converted = Kml.Wait(() => File.Exists(dir + "a.kmlb") && File.Exists(dir + "a.wkml") && win.Controls[0].Text.Contains("真正証明"));
+                    File.Delete(dir + "ChkProc");
+                }
+                finally
+                {
+                    // 閉じなければテスト側で閉じる (失敗)
+                    if (!Kml.Wait(() => win.IsDisposed))
+                    {
+                        win.BeginInvoke((Action)win.Close);
+                    }
                 }
             });
             Application.Run(win);
