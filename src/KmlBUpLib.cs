@@ -117,13 +117,20 @@ namespace WizTmpUp
                 wfs_bw.Write((System.Int16)0x0001);
 
                 // KmlblockRedからバッファ格納
-                ReadBlock();
+                bool rtn = ReadBlock();
 
                 // 更新テキスト構文生成
                 SetAdtxtInfo();
 
                 rfs.Dispose();
                 wfs.Dispose();
+
+                // KMLでなければ出力しない
+                if (!rtn)
+                {
+                    File.Delete(wkmlpath);
+                    return false;
+                }
                 
                 rootElm.SetAttribute("kmlver", kmlver.ToString());
 
@@ -139,6 +146,8 @@ namespace WizTmpUp
                 Syslib.DbgOut("StackTrace" + "\n" + ex.StackTrace);
                 Syslib.DbgOut("InnerException" + "\n" + ex.InnerException);
 
+                rfs?.Dispose();
+                wfs?.Dispose();
                 return false;
             }
 
@@ -170,10 +179,17 @@ namespace WizTmpUp
                 wfs_bw.Write((System.Int16)0x0B55);
                 wfs_bw.Write((System.Int16)0x0001);
 
-                ReadBlock_ForNoEdit();
+                bool rtn = ReadBlock_ForNoEdit();
 
                 rfs.Dispose();
                 wfs.Dispose();
+
+                // KMLでなければ元のファイルを残す
+                if (!rtn)
+                {
+                    File.Delete(nfilepath);
+                    return false;
+                }
 
                 File.Delete(kmlpath);
                 File.Move(nfilepath, kmlpath);
@@ -181,6 +197,8 @@ namespace WizTmpUp
             }
             catch (System.Exception)
             {
+                rfs?.Dispose();
+                wfs?.Dispose();
                 return false;
             }
 
@@ -747,7 +765,7 @@ namespace WizTmpUp
             int rtn = a2 * 256 + a1;
             if (kind == 1)
             {
-                if (rtn > 32768)
+                if (rtn >= 32768)
                 {
                     rtn = rtn - 65536;
                 }

@@ -120,7 +120,7 @@ namespace WizTmpUp
         {
             DbgOut("SetProc START");
 
-            string cpath = GetWorkProcDir() + "ChkProc";
+            string cpath = GetWorkDir() + handle.ToString() + "\\ChkProc";
 
             try
             {
@@ -274,7 +274,8 @@ namespace WizTmpUp
             if (DBGMode)
             {
                 //ディレクトリが無ければ作成する
-                while (true)
+                // 書き込めない時は少し待って再試行 (10回まで)
+                for (int retry = 0; retry < 10; retry++)
                 {
                     try
                     {
@@ -289,6 +290,7 @@ namespace WizTmpUp
                     }
                     catch (System.IO.IOException)
                     {
+                        System.Threading.Thread.Sleep(10);
                         continue;
                     }
                     catch (Exception)

@@ -24,6 +24,8 @@ namespace WizTmpUp
         DateTime ftm_base;
         // 基準ファイルサイズ
         long flsize_base;
+        // 文書オープン時刻
+        DateTime otm_base;
 
         /// <summary>
          /// アプリケーション識別
@@ -151,17 +153,18 @@ namespace WizTmpUp
                 return 0;
             }
 
-            p.WaitForInputIdle();
-            // MonoのWaitForInputIdleは待たずに戻るため、起動直後のプロセス名が起動元(mono)のままのことがある
-            // プロセス名確認まで起動完了を待つ
-            if (Type.GetType("Mono.Runtime") != null)
-            {
-                System.Threading.Thread.Sleep(500);
-            }
-
             Syslib.DbgOut("プロセスチェック");
             try
             {
+                // 起動直後に終了したプロセスは例外
+                p.WaitForInputIdle();
+                // MonoのWaitForInputIdleは待たずに戻るため、起動直後のプロセス名が起動元(mono)のままのことがある
+                // プロセス名確認まで起動完了を待つ
+                if (Type.GetType("Mono.Runtime") != null)
+                {
+                    System.Threading.Thread.Sleep(500);
+                }
+
                 pName = p.ProcessName;
             }
             catch (Exception ex)
@@ -191,6 +194,7 @@ namespace WizTmpUp
             }
 
             // ファイルの最終修正時刻を保管し更新チェック
+            otm_base = DateTime.Now;
             ftm_base = File.GetLastWriteTime(fpath);
             Syslib.DbgOut("ftm_base:" + ftm_base);
             flsize_base = new System.IO.FileInfo(fpath).Length;
@@ -371,7 +375,7 @@ namespace WizTmpUp
                                 // プロセス起動時は編集チェック画面
                                 // 1分毎経過でも同様
                                 ftm = DateTime.Now;
-                                if ((ftm - ftm_base).TotalSeconds > 60)
+                                if ((ftm - otm_base).TotalSeconds > 60)
                                 {
                                     Syslib.DbgOut("FileOpen1mOver");
                                     chkEdit = true;

@@ -75,6 +75,8 @@ namespace WizTmpUp.Tests
             Directory.SetLastWriteTime(old, DateTime.Now.AddHours(-7));
 
             Syslib.InitProc(12);
+            // 保持中と異なるハンドルでも、そのハンドルのワークへ
+            Syslib.myhandle = 0;
             Syslib.SetProc(12);
             string dir = Syslib.GetWorkProcDir();
             Assert.Equal("12", File.ReadAllText(dir + "ChkProc"));
@@ -141,6 +143,11 @@ namespace WizTmpUp.Tests
             Assert.True(kb.MakeNoEditKml(dir + "b.kml"));
             Assert.False(kb.GetSvrflg());
             Assert.Equal(plain, File.ReadAllBytes(dir + "b.kml"));
+
+            // KMLでない文書は書き換えない
+            File.WriteAllText(dir + "c.kml", "text");
+            Assert.False(new KmlBUpLib().MakeNoEditKml(dir + "c.kml"));
+            Assert.Equal("text", File.ReadAllText(dir + "c.kml"));
         }
 
         // ログ: exe と同じフォルダに LOG がある時だけ LOG\yyyyMM_DBGOUT.TXT へ
@@ -158,9 +165,16 @@ namespace WizTmpUp.Tests
             Directory.CreateDirectory(log);
             Syslib.DBGMode = true;
             Syslib.InitProc(16);
-            string txt = File.ReadAllText(log + "/" + DateTime.Now.ToString("yyyyMM") + "_DBGOUT.TXT");
+            string file = log + "/" + DateTime.Now.ToString("yyyyMM") + "_DBGOUT.TXT";
+            string txt = File.ReadAllText(file);
             Assert.Contains("InitProc START", txt);
             Assert.Contains("handle:16", txt);
+
+            // ログが他で書き込み中(ロック)でも処理は止まらない
+            using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+                Assert.True(Task.Run(() => Syslib.DbgOut("locked")).Wait(5000));
+            }
         }
     }
 }

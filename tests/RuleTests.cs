@@ -52,6 +52,29 @@ namespace WizTmpUp.Tests
             Assert.True(Kml.Wait(() => tf.GetFileStat() == -1));
             tf.ClearWork();
             Assert.Empty(Directory.GetFiles(dir));
+
+            // ビューア以外のプログラムでは、1分より前に書かれた文書も開いた直後は編集中
+            string bin = AppDomain.CurrentDomain.BaseDirectory, assoc = Path.Combine(bin, "assoc.ini");
+            string org = File.ReadAllText(assoc);
+            File.Copy(Path.Combine(bin, "cmvweb"), Path.Combine(bin, "viewer"), true);
+            File.AppendAllText(assoc, ".txt=viewer\n");
+            try
+            {
+                File.WriteAllText(dir + "u", "x");
+                File.SetLastWriteTime(dir + "u", DateTime.Now.AddMinutes(-10));
+                TgtFile tu = new TgtFile();
+                Assert.Equal(0, tu.OpenFile("u", "u.txt"));
+                Assert.Equal(0, tu.GetFileStat());
+                Assert.Equal(0, tu.GetFileStat());
+            }
+            finally
+            {
+                File.WriteAllText(assoc, org);
+                foreach (Process v in Process.GetProcessesByName("viewer"))
+                {
+                    v.Kill();
+                }
+            }
         }
 
         // 更新テキスト: 2ブロックに分かれた同じ項目は後勝ち、アンカー付き項目名、0x02→タブ・0x1F→CR
