@@ -120,11 +120,11 @@ namespace WizTmpUp
         {
             DbgOut("SetProc START");
 
-            string cpath = GetWorkDir() + handle.ToString() + "\\ChkProc";
+            myhandle = handle;
+            string cpath = GetWorkProcDir() + "ChkProc";
 
             try
             {
-                myhandle = handle;
                 // ブラウザ立ち上げ
                 if (File.Exists(cpath))
                 {

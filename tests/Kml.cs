@@ -60,10 +60,10 @@ namespace WizTmpUp.Tests
             return cond();
         }
 
-        // KMLビューア代替の終了
-        public static void KillViewers()
+        // KMLビューア代替 (またはその名前を変えた写し) の終了
+        public static void KillViewers(string name = "cmvweb")
         {
-            foreach (Process v in Process.GetProcessesByName("cmvweb"))
+            foreach (Process v in Process.GetProcessesByName(name))
             {
                 v.Kill();
                 v.WaitForExit();

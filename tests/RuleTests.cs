@@ -70,10 +70,7 @@ namespace WizTmpUp.Tests
             finally
             {
                 File.WriteAllText(assoc, org);
-                foreach (Process v in Process.GetProcessesByName("viewer"))
-                {
-                    v.Kill();
-                }
+                Kml.KillViewers("viewer");
             }
         }
 
