@@ -18,11 +18,11 @@ namespace WizTmpUp
         public string acode;
         public string data;
 
-        public ADTxtItem(string t1, string t2, string t3)
+        public ADTxtItem(string kcode, string acode, string data)
         {
-            this.kcode = t1;
-            this.acode = t2;
-            this.data = t3;
+            this.kcode = kcode;
+            this.acode = acode;
+            this.data = data;
         }
     }   
 
@@ -382,16 +382,16 @@ namespace WizTmpUp
                 if (haninfk != "")
                 {
                     // 押印データ
-                    XmlElement Hanina = docXml.CreateElement("押印データ");
-                    HanReg(haninfk, Hanina);
-                    HaninfEl.AppendChild(Hanina);
+                    XmlElement HandatEl = docXml.CreateElement("押印データ");
+                    HanReg(haninfk, HandatEl);
+                    HaninfEl.AppendChild(HandatEl);
                 }
             }
             rootElm.AppendChild(HaninfEl);
 
             rfs.Position = cend;
         }
-        private void HanReg(string haninfo, XmlElement eY)
+        private void HanReg(string haninfo, XmlElement handatEl)
         {
             // PAGE:ページ
             string PAGE = "-1";
@@ -439,30 +439,30 @@ namespace WizTmpUp
                 HanRegX(strk, "PTIME", ref PTIME);
             }
 
-            eY.SetAttribute("IDNUM", HanCnt.ToString());
-            eY.SetAttribute("UID", UID);
-            eY.SetAttribute("NAME", NAME);
-            eY.SetAttribute("CMNT1", CMNT1);
-            eY.SetAttribute("CMNT2", CMNT2);
+            handatEl.SetAttribute("IDNUM", HanCnt.ToString());
+            handatEl.SetAttribute("UID", UID);
+            handatEl.SetAttribute("NAME", NAME);
+            handatEl.SetAttribute("CMNT1", CMNT1);
+            handatEl.SetAttribute("CMNT2", CMNT2);
 
-            eY.SetAttribute("PAGE", PAGE);
-            eY.SetAttribute("CPOSX", CPOSX);
-            eY.SetAttribute("CPOSY", CPOSY);
-            eY.SetAttribute("TYPE", TYPE);
-            eY.SetAttribute("HKIND", HKIND);
-            eY.SetAttribute("PIX", PIX);
-            eY.SetAttribute("PTIME", PTIME);
+            handatEl.SetAttribute("PAGE", PAGE);
+            handatEl.SetAttribute("CPOSX", CPOSX);
+            handatEl.SetAttribute("CPOSY", CPOSY);
+            handatEl.SetAttribute("TYPE", TYPE);
+            handatEl.SetAttribute("HKIND", HKIND);
+            handatEl.SetAttribute("PIX", PIX);
+            handatEl.SetAttribute("PTIME", PTIME);
 
             HanCnt++;
         }
-        private void HanRegX(string dt, string cmd, ref string outdt)
+        private void HanRegX(string dt, string key, ref string outdt)
         {
-            int charlen = cmd.Length;
+            int charlen = key.Length;
             if (dt.Length < (charlen + 2))
             {
                 return;
             }
-            if (dt.Substring(0, charlen + 1) == (cmd + "="))
+            if (dt.Substring(0, charlen + 1) == (key + "="))
             {
                 outdt = dt.Substring(charlen + 1);
 
@@ -714,12 +714,12 @@ namespace WizTmpUp
 
             for (int i = 0; i < param.Count(); i = i + 2)
             {
-                string txytm = param[i];
-                if (txytm != "")
+                string kcode = param[i];
+                if (kcode != "")
                 {
                     string txtd = param[i + 1];
                     XmlElement adte = docXml.CreateElement("更新テキスト");
-                    adte.SetAttribute("更新項目名", txytm);
+                    adte.SetAttribute("更新項目名", kcode);
                     if (txtd != "")
                     {
                         adte.InnerText = txtd;
@@ -843,8 +843,8 @@ namespace WizTmpUp
             int lngth = 0;
             while (!EOF)
             {
-                byte rerr = (byte)ReadByte();
-                if (rerr == 0)
+                byte rbyte = (byte)ReadByte();
+                if (rbyte == 0)
                 {
                     break;
                 }
