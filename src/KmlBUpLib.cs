@@ -229,7 +229,6 @@ namespace WizTmpUp
                 int atr = ReadShort();
                 // バッファ長取得
                 int blen = ReadLong();
-                string s = cmdcode.ToString("x4");
 
                 // 押下げ文字認識情報
                 if (cmdcode == 0x1001)
@@ -261,7 +260,6 @@ namespace WizTmpUp
                 {
                     FileStream sw = new FileStream( kmlpath, FileMode.Open, FileAccess.Read);
                     sw.Dispose();
-                    sw.Close();
                 }
                 catch( System.Exception)
                 {
@@ -303,7 +301,6 @@ namespace WizTmpUp
                 int atr = ReadShort();
                 // バッファ長取得
                 int blen = ReadLong();
-                string s = cmdcode.ToString("x4");
 
                 switch (cmdcode)
                 {
@@ -636,14 +633,12 @@ namespace WizTmpUp
             // ソースをもとにファイル番号を埋める
             foreach (TxtKyxInfo txtki in tkyxlist)
             {
-                var fname = kyxflist[txtki.vnum];
-                txtki.kyxfnm = fname;
+                txtki.kyxfnm = kyxflist[txtki.vnum];
             }
 
 
             // 更新テキスト情報
             XmlElement txupe = docXml.CreateElement("更新テキスト情報");
-            char cdelim2 = Convert.ToChar(0x02);
             foreach (ADTxtItem txtitm in adtxtList)
             {
                 // 更新テキスト
@@ -667,9 +662,7 @@ namespace WizTmpUp
                     adte.SetAttribute("kyxfname", kyki.kyxfnm);
                 }
 
-                String data1 = txtitm.data.Replace(cdelim2, '\t');
-                String data2 = data1.Replace('\x1F', '\r');
-                adte.InnerText = data2;
+                adte.InnerText = txtitm.data.Replace('\x02', '\t').Replace('\x1F', '\r');
                 txupe.AppendChild(adte);
             }
 
@@ -808,7 +801,7 @@ namespace WizTmpUp
         /// <param name="blen"></param>
         private void LSeek(int blen, SeekOrigin sorigin= SeekOrigin.Current)
         {
-            rfs.Seek((long)blen,sorigin);
+            rfs.Seek(blen,sorigin);
         }
 
         /// <summary>

@@ -75,7 +75,7 @@ namespace WizTmpUp
         /// <returns></returns>
         public static string GetWorkDir()
         {
-            return AppDomain.CurrentDomain.BaseDirectory.ToString() +"WORK\\";
+            return AppDomain.CurrentDomain.BaseDirectory +"WORK\\";
         }
 
         /// <summary>
@@ -159,8 +159,7 @@ namespace WizTmpUp
             try
             {
                 string cpath = GetWorkProcDir() + "ChkProc";
-                string chk = "";
-                chk = File.ReadAllText(cpath);
+                string chk = File.ReadAllText(cpath);
 
                 if (String.Compare(myhandle.ToString(), chk) != 0)
                 {
@@ -243,7 +242,7 @@ namespace WizTmpUp
         /// <returns>バージョン</returns>
         public static string GetVerno()
         {
-            DirectoryInfo dinfo = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.ToString());
+            DirectoryInfo dinfo = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             string dfn = dinfo.Parent.FullName;
 
             StringBuilder rtnBuffer = new StringBuilder(256);
@@ -265,7 +264,7 @@ namespace WizTmpUp
         /// <param name="msg"></param>
         public static void DbgOut(string msg)
         {
-            string logdir = AppDomain.CurrentDomain.BaseDirectory.ToString() + "LOG";
+            string logdir = AppDomain.CurrentDomain.BaseDirectory + "LOG";
             if (!Directory.Exists(logdir))
             {
                 DBGMode = false;
