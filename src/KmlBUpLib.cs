@@ -116,7 +116,7 @@ namespace WizTmpUp
                 wfs_bw.Write((System.Int16)0x0B55);
                 wfs_bw.Write((System.Int16)0x0001);
 
-                // KmlblockRedからバッファ格納
+                // ReadBlockからバッファ格納
                 bool rtn = ReadBlock();
 
                 // 更新テキスト構文生成
@@ -796,7 +796,7 @@ namespace WizTmpUp
         }
 
         /// <summary>
-        /// ｆｉｓｅｋ
+        /// fseek
         /// </summary>
         /// <param name="blen"></param>
         private void LSeek(int blen, SeekOrigin sorigin= SeekOrigin.Current)

@@ -350,7 +350,7 @@ namespace WizTmpUp
                         int wbkCount = 0;
                         if (pName == "EXCEL" || pName == "WINWORD")
                         {
-                            // ※2.2.F.3  ファイル名を利用して無人操作・誤操作を防止する回避策はファイル保存ダイアログ表示中に有効
+                            // ファイル名を利用して無人操作・誤操作を防止する回避策はファイル保存ダイアログ表示中に有効
                             wbkCount = Directory.GetFiles(Syslib.GetWorkProcDir(), "~$" + fname).Length;
                         }
 
