@@ -12,7 +12,7 @@ using Xunit;
 namespace WizTmpUp.Tests
 {
     /// <summary>
-    /// ジョブ毎のテスト (../shared/JOBS.md)
+    /// ジョブ毎のテスト
     /// </summary>
     public class JobTests
     {
